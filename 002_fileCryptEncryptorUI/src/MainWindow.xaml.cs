@@ -112,7 +112,7 @@ namespace fileCryptEncryptorUI
                 this.Dispatcher.Invoke(() => { progressWindow.SetProgressBarTitle("Encrypting file '" + System.IO.Path.GetFileName(InputFileTextBox.Text).ToString() + "'..."); });
                 // When the checksum fails, no encryptor is created. The error is shown, both
                 // windows close, and the handler returns.
-                if (verificator.Status == FileVerificator.eStatus.Error) {
+                if (verificator.Status == Commons.STATUS_ERROR) {
 
                     System.Windows.MessageBox.Show("Calculationg CRC error: " + verificator.ErrorMessage, "cnfCrypt", MessageBoxButton.OK, MessageBoxImage.Error);
                     this.Dispatcher.Invoke(() => { progressWindow.Close(); });
@@ -132,7 +132,7 @@ namespace fileCryptEncryptorUI
                     // The progress window closes before either message appears.
                     this.Dispatcher.Invoke(() => { progressWindow.Close(); });
 
-                    if (encryptor.Status == FileEncryptor.eStatus.Error)
+                    if (encryptor.Status == Commons.STATUS_ERROR)
                     {
                         System.Windows.MessageBox.Show("Encrypting error: " + encryptor.ErrorMessage, "cnfCrypt", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
