@@ -22,9 +22,10 @@ namespace quadaFen
             Directory.Delete(this._folder, true);
         }
 
+        // An empty name stays empty, for the fields' empty-value checks.
         private string PathOf(string name)
         {
-            return Path.Combine(this._folder, name);
+            return name == "" ? "" : Path.Combine(this._folder, name);
         }
 
         // Spans several buffers and ends in a partial AES block; fixed bytes keep every run alike.
@@ -132,7 +133,7 @@ namespace quadaFen
             encrypted[0] = 0x02;
             File.WriteAllBytes(this.PathOf("version"), encrypted);
 
-            FileDecryptor decryptor = new FileDecryptor(input == "" ? "" : this.PathOf(input), output == "" ? "" : this.PathOf(output), password);
+            FileDecryptor decryptor = new FileDecryptor(this.PathOf(input), this.PathOf(output), password);
             decryptor.Decrypt();
 
             Assert.Equal(Commons.STATUS_ERROR, decryptor.Status);
@@ -152,8 +153,7 @@ namespace quadaFen
         [InlineData("in.bin", "out.cnfcrypt", "", "Empty password")]
         public void Encryptor_EmptyField_Throws(string input, string output, string password, string message)
         {
-            this.WriteInput("in.bin");
-            FileEncryptor encryptor = new FileEncryptor(input == "" ? "" : this.PathOf(input), output == "" ? "" : this.PathOf(output), password, new byte[16]);
+            FileEncryptor encryptor = new FileEncryptor(this.PathOf(input), this.PathOf(output), password, new byte[16]);
 
             Exception e = Assert.Throws<Exception>(() => encryptor.Encrypt());
 
