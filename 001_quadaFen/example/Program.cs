@@ -17,7 +17,16 @@ namespace quadaFen
                 return 1;
             }
 
-            return args[0] == "encrypt" ? Encrypt(args[1], args[2], args[3]) : Decrypt(args[1], args[2], args[3]);
+            // As the program reads a worker's error: whatever a job throws is shown as its error.
+            try
+            {
+                return args[0] == "encrypt" ? Encrypt(args[1], args[2], args[3]) : Decrypt(args[1], args[2], args[3]);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Error: " + e.Message);
+                return 1;
+            }
         }
 
         private static int Encrypt(string inputFile, string outputFile, string password)
@@ -32,15 +41,7 @@ namespace quadaFen
             }
 
             FileEncryptor encryptor = new FileEncryptor(inputFile, outputFile, password, verificator.MD5Sum);
-            try
-            {
-                encryptor.Encrypt();
-            }
-            catch (Exception e)
-            {
-                encryptor.ErrorMessage = e.Message;
-            }
-
+            encryptor.Encrypt();
             if (encryptor.Status != Commons.STATUS_DONE)
             {
                 Console.WriteLine("Error: " + encryptor.ErrorMessage);

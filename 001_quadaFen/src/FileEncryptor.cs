@@ -60,7 +60,7 @@ namespace quadaFen
             FileInfo inputFileInfo = new FileInfo(this._inputFile);
             this.FileSize = inputFileInfo.Length;
 
-            FileStream fileStreamOutput = new FileStream(this._outputFile, FileMode.Create);
+            FileStream fileStreamOutput = null;
             FileStream fileStreamInput = new FileStream(this._inputFile, FileMode.Open);
             
             int readedBytes;
@@ -68,6 +68,7 @@ namespace quadaFen
 
             try
             {
+                fileStreamOutput = new FileStream(this._outputFile, FileMode.Create);
                 fileStreamOutput.Write(BitConverter.GetBytes(Commons.ENCRYPTOR_VERSION), 0, 4);
                 fileStreamOutput.Write(BitConverter.GetBytes(inputFileInfo.Length), 0, 8);
                 fileStreamOutput.Write(this._md5sum, 0, this._md5sum.Length);
@@ -109,7 +110,7 @@ namespace quadaFen
             finally 
             {
                 fileStreamInput.Close();
-                fileStreamOutput.Close();
+                fileStreamOutput?.Close();
             }
         }
     }

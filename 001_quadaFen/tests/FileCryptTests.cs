@@ -147,6 +147,18 @@ namespace quadaFen
             }
         }
 
+        // The program reads the status: an output it cannot write is an error, not a finished job.
+        [Fact]
+        public void Encryptor_UnwritableOutput_IsAnError()
+        {
+            this.WriteInput("in.bin");
+            FileEncryptor encryptor = new FileEncryptor(this.PathOf("in.bin"), this.PathOf("missing/out.cnfcrypt"), PASSWORD, new byte[16]);
+            encryptor.Encrypt();
+
+            Assert.Equal(Commons.STATUS_ERROR, encryptor.Status);
+            Assert.Contains("out.cnfcrypt", encryptor.ErrorMessage);
+        }
+
         [Theory]
         [InlineData("", "out.cnfcrypt", PASSWORD, "Empty input file")]
         [InlineData("in.bin", "", PASSWORD, "Empty output file")]

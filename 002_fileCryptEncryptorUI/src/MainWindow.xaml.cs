@@ -112,9 +112,9 @@ namespace fileCryptEncryptorUI
                 this.Dispatcher.Invoke(() => { progressWindow.SetProgressBarTitle("Encrypting file '" + System.IO.Path.GetFileName(InputFileTextBox.Text).ToString() + "'..."); });
                 // When the checksum fails, no encryptor is created. The error is shown, both
                 // windows close, and the handler returns.
-                if (verificator.Status == Commons.STATUS_ERROR) {
+                if (e.Error != null || verificator.Status == Commons.STATUS_ERROR) {
 
-                    System.Windows.MessageBox.Show("Calculationg CRC error: " + verificator.ErrorMessage, "cnfCrypt", MessageBoxButton.OK, MessageBoxImage.Error);
+                    System.Windows.MessageBox.Show("Calculationg CRC error: " + (e.Error?.Message ?? verificator.ErrorMessage), "cnfCrypt", MessageBoxButton.OK, MessageBoxImage.Error);
                     this.Dispatcher.Invoke(() => { progressWindow.Close(); });
                     this.Close();
                     return;
@@ -132,9 +132,9 @@ namespace fileCryptEncryptorUI
                     // The progress window closes before either message appears.
                     this.Dispatcher.Invoke(() => { progressWindow.Close(); });
 
-                    if (encryptor.Status == Commons.STATUS_ERROR)
+                    if (e.Error != null || encryptor.Status == Commons.STATUS_ERROR)
                     {
-                        System.Windows.MessageBox.Show("Encrypting error: " + encryptor.ErrorMessage, "cnfCrypt", MessageBoxButton.OK, MessageBoxImage.Error);
+                        System.Windows.MessageBox.Show("Encrypting error: " + (e.Error?.Message ?? encryptor.ErrorMessage), "cnfCrypt", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                     else {
                         System.Windows.MessageBox.Show("Encryption completed.", "cnfCrypt", MessageBoxButton.OK, MessageBoxImage.Information);
