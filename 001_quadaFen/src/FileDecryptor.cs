@@ -65,7 +65,7 @@ namespace quadaFen
                 return;
             }
 
-            FileStream fileStreamOutput = new FileStream(this._outputFile, FileMode.Create);
+            FileStream fileStreamOutput = null;
             FileStream fileStreamInput = new FileStream(this._inputFile, FileMode.Open);
             try
             {
@@ -90,6 +90,8 @@ namespace quadaFen
                     this.ErrorMessage = "Incorrect encryption file version";
                     return;
                 }
+
+                fileStreamOutput = new FileStream(this._outputFile, FileMode.Create);
 
                 //Read the original size of the file
                 byte[] sizeBuffer = new byte[8];
@@ -137,8 +139,8 @@ namespace quadaFen
             }
             finally
             {
-                fileStreamOutput.Flush();
-                fileStreamOutput.Close();
+                fileStreamOutput?.Flush();
+                fileStreamOutput?.Close();
                 fileStreamInput.Close();
             }
             

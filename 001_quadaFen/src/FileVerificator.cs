@@ -46,28 +46,33 @@ namespace quadaFen
 
             FileStream fileStreamInput = new FileStream(this._inputFile, FileMode.Open);
 
-            int readedBytes;
-            byte[] readBuffer;
-            do
+            try
             {
+                int readedBytes;
+                byte[] readBuffer;
+                do
+                {
 
-                readBuffer = new byte[Commons.BUFFER_SIZE];
+                    readBuffer = new byte[Commons.BUFFER_SIZE];
 
-                readedBytes = fileStreamInput.Read(readBuffer, 0, readBuffer.Length);
+                    readedBytes = fileStreamInput.Read(readBuffer, 0, readBuffer.Length);
 
-                this.TotalReadBytes += readedBytes;
+                    this.TotalReadBytes += readedBytes;
 
-                hashProvider.TransformBlock(readBuffer, 0, readedBytes, null, 0);
+                    hashProvider.TransformBlock(readBuffer, 0, readedBytes, null, 0);
 
-                this.ReportProgress(0);
+                    this.ReportProgress(0);
 
-            } while (readedBytes != 0);
+                } while (readedBytes != 0);
 
-            hashProvider.TransformFinalBlock(readBuffer, 0, 0);
+                hashProvider.TransformFinalBlock(readBuffer, 0, 0);
 
-            this.MD5Sum = hashProvider.Hash;
-
-            fileStreamInput.Close();
+                this.MD5Sum = hashProvider.Hash;
+            }
+            finally
+            {
+                fileStreamInput.Close();
+            }
             
         }
 
