@@ -100,7 +100,7 @@ namespace fileCryptEncryptorUI
 
             EncryptorProgressWindow progressWindow = new EncryptorProgressWindow();
             progressWindow.Show();
-            this.Dispatcher.Invoke(() => { progressWindow.SetProgressBarTitle("Calculating MD5 Sum'" + System.IO.Path.GetFileName(inputFilePath).ToString() + "'..."); });
+            this.Dispatcher.Invoke(() => { progressWindow.SetProgressBarTitle("Calculating MD5 Sum'" + System.IO.Path.GetFileName(inputFilePath) + "'..."); });
             
             var verificator = new FileVerificator(inputFilePath);
             verificator.ProgressChanged += (s, e) =>
@@ -109,7 +109,7 @@ namespace fileCryptEncryptorUI
             };
             verificator.RunWorkerCompleted += (s, e) =>
             {
-                this.Dispatcher.Invoke(() => { progressWindow.SetProgressBarTitle("Encrypting file '" + System.IO.Path.GetFileName(InputFileTextBox.Text).ToString() + "'..."); });
+                this.Dispatcher.Invoke(() => { progressWindow.SetProgressBarTitle("Encrypting file '" + System.IO.Path.GetFileName(InputFileTextBox.Text) + "'..."); });
                 // When the checksum fails, no encryptor is created. The error is shown, both
                 // windows close, and the handler returns.
                 if (e.Error != null || verificator.Status == Commons.STATUS_ERROR) {

@@ -13,7 +13,7 @@ namespace quadaFen
         private string _outputFile;
         private string _password;
 
-        public int Status { get; set; } = 0;
+        public int Status { get; set; } = Commons.STATUS_CREATED;
         public string ErrorMessage { get; set; }
         public long TotalReadBytes { get; set; } = 0;
         public long FileSize { get; set; }

@@ -12,7 +12,7 @@ namespace quadaFen
         private string _password;
         private byte[] _md5sum;
 
-        public int Status { get; set; } = 0;
+        public int Status { get; set; } = Commons.STATUS_CREATED;
         public string ErrorMessage { get; set; }
         public long TotalReadBytes { get; set; }
         public long FileSize { get; set; }
